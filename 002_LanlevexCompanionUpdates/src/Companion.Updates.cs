@@ -41,3 +41,51 @@ internal sealed record ChannelRevisions(
 	long BetaRejected = 0,
 	long LegacyRejected = 0,
 	long RecordedRejection = 0);
+
+/// <summary>The signed release format: JSON options, hashing, the channel feeds and signature checks.</summary>
+public static class ReleaseProtocol
+{
+	/// <summary>
+	/// The publisher's release-signing public key (SubjectPublicKeyInfo, base64). It is not part of
+	/// this code; while it is empty, only a key handed in by the caller can verify a release.
+	/// </summary>
+	private const string PublisherKey = "";
+
+	public static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+
+	public static T Decode<T>(byte[] json) => JsonSerializer.Deserialize<T>(json, Json) ?? throw new InvalidDataException("Empty release data.");
+
+	public static string HashFile(string path)
+	{
+		using var stream = File.OpenRead(path);
+		return Convert.ToHexStringLower(SHA256.HashData(stream));
+	}
+
+	public static Uri Feed(string channel) => channel is "stable" or "beta"
+		? new($"https://functions.example/desktopRelease/{channel}.json")
+		: throw new ArgumentException("Unknown update channel.", nameof(channel));
+
+	/// <summary>
+	/// Checks the ECDSA P-256/SHA-256 signature over the payload before the manifest is read, then
+	/// refuses another channel, a local-only build unless allowed, and an expired manifest when it
+	/// was just fetched.
+	/// </summary>
+	public static VerifiedRelease Verify(byte[] envelope, string channel, bool allowLocal, bool packageVerified, byte[]? verificationKey = null)
+	{
+		var key = verificationKey ?? (PublisherKey == "" ? throw new CryptographicException("No release-signing key is available.") : Convert.FromBase64String(PublisherKey));
+		var signed = Decode<ReleaseEnvelope>(envelope);
+		var payload = Convert.FromBase64String(signed.Payload ?? throw new InvalidDataException("Missing release payload."));
+		var signature = Convert.FromBase64String(signed.Signature ?? throw new InvalidDataException("Missing release signature."));
+		using (var ecdsa = ECDsa.Create())
+		{
+			ecdsa.ImportSubjectPublicKeyInfo(key, out _);
+			if (ecdsa.KeySize != 256 || !ecdsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
+				throw new CryptographicException("Release signature is not valid.");
+		}
+		var manifest = Decode<ReleaseManifest>(payload);
+		if (manifest.Channel != channel) throw new InvalidDataException("Release is for another channel.");
+		if (manifest.LocalOnly && !allowLocal) throw new InvalidDataException("Local builds cannot be remote updates.");
+		if (packageVerified && manifest.ExpiresAt <= DateTimeOffset.UtcNow) throw new InvalidDataException("Release metadata has expired.");
+		return new(manifest, envelope, Convert.ToHexStringLower(SHA256.HashData(envelope)));
+	}
+}
