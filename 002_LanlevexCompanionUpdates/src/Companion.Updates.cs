@@ -89,3 +89,206 @@ public static class ReleaseProtocol
 		return new(manifest, envelope, Convert.ToHexStringLower(SHA256.HashData(envelope)));
 	}
 }
+
+/// <summary>
+/// The companion's side of updating: checks the channel's signed feed, downloads and stages a
+/// verified release, and hands it to the updater when the app quits or restarts.
+/// </summary>
+public sealed class UpdateClient : IDisposable
+{
+	private const int MetadataLimit = 65536;
+	private static readonly TimeSpan FirstCheckDelay = TimeSpan.FromMinutes(1);
+	private static readonly TimeSpan LoopInterval = TimeSpan.FromHours(1);
+	private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(6);
+	private readonly Installation install;
+	private readonly HttpClient http;
+	private readonly CancellationTokenSource stop = new();
+	private readonly SemaphoreSlim gate = new(1, 1);
+	private Task? loop;
+
+	public event Action<string>? StatusChanged;
+	public string? Status { get; private set; }
+	public bool UpdateReady { get; private set; }
+	public bool Enabled { get; private set; }
+	public string Channel { get; private set; } = "stable";
+	public bool Managed => install.IsManaged();
+
+	public UpdateClient() : this(new Installation(), new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { }
+
+	internal UpdateClient(Installation install, HttpMessageHandler handler)
+	{
+		this.install = install;
+		http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(10) };
+		Refresh();
+		Status = UpdateReady ? "An update is ready. Restart Companion to install it." : null;
+	}
+
+	/// <summary>Starts the background loop that checks while automatic updates are on.</summary>
+	public void Start() => loop ??= Task.Run(() => LoopAsync(stop.Token));
+
+	private async Task LoopAsync(CancellationToken token)
+	{
+		try
+		{
+			await Task.Delay(FirstCheckDelay, token);
+			while (true)
+			{
+				try
+				{
+					var preferences = install.Preferences();
+					if (preferences.Enabled && Managed && DateTimeOffset.UtcNow - preferences.LastAttempt >= CheckInterval) await CheckAsync(token);
+				}
+				catch (Exception error) when (Installation.Expected(error))
+				{
+					SetStatus("Couldn't check for updates. Companion will try again later.");
+				}
+				await Task.Delay(LoopInterval, token);
+			}
+		}
+		catch (OperationCanceledException) when (token.IsCancellationRequested) { }
+	}
+
+	/// <summary>Checks at once, whether or not automatic updates are on.</summary>
+	public async Task CheckManuallyAsync(CancellationToken token)
+	{
+		using var both = CancellationTokenSource.CreateLinkedTokenSource(token, stop.Token);
+		await CheckAsync(both.Token);
+	}
+
+	private async Task CheckAsync(CancellationToken token)
+	{
+		await gate.WaitAsync(token);
+		try
+		{
+			var preferences = install.Preferences();
+			using (install.Lock()) install.Preferences(install.Preferences() with { LastAttempt = DateTimeOffset.UtcNow });
+			var release = install.VerifyRemote(await DownloadAsync(ReleaseProtocol.Feed(preferences.Channel), MetadataLimit, null, token), preferences.Channel);
+			var state = install.ReadState() ?? throw new InvalidOperationException("Companion is not installed.");
+			if (state.Active == Installation.Id(release) || (install.HasPendingUpdate() && preferences.HighestDigest == release.Digest)
+				|| install.WasRejected(release, state) || Installation.IsOlderChannelBuild(release, install.VerifyInstalled(state.Active, state))
+				|| !InRollout(release.Manifest.Rollout, preferences.InstallationId))
+			{
+				Refresh();
+				SetStatus(UpdateReady ? "An update is ready. Restart Companion to install it." : "Companion is up to date.");
+				return;
+			}
+			var package = Path.Combine(Path.GetTempPath(), "Lanlevex-update-" + Guid.NewGuid().ToString("N") + ".zip");
+			try
+			{
+				await DownloadAsync(new Uri(release.Manifest.PackageUrl), release.Manifest.PackageSize, package, token);
+				install.Stage(package, release);
+			}
+			finally
+			{
+				if (File.Exists(package)) File.Delete(package);
+			}
+			Refresh();
+			SetStatus($"Version {release.Manifest.Version} is ready. Restart Companion to install it.");
+		}
+		finally
+		{
+			gate.Release();
+		}
+	}
+
+	/// <summary>
+	/// Reads at most limit bytes, into memory or into a new file; an HTTP failure becomes an
+	/// IOException.
+	/// </summary>
+	private async Task<byte[]> DownloadAsync(Uri address, long limit, string? file, CancellationToken token)
+	{
+		try
+		{
+			using var response = await http.GetAsync(address, HttpCompletionOption.ResponseHeadersRead, token);
+			if (!response.IsSuccessStatusCode) throw new IOException($"The update server answered {(int)response.StatusCode}.");
+			await using var input = await response.Content.ReadAsStreamAsync(token);
+			await using Stream output = file is null ? new MemoryStream() : new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+			var buffer = new byte[65536];
+			long total = 0;
+			int read;
+			while ((read = await input.ReadAsync(buffer, token)) > 0)
+			{
+				total += read;
+				if (total > limit) throw new InvalidDataException("The download exceeds its signed size.");
+				await output.WriteAsync(buffer.AsMemory(0, read), token);
+			}
+			return output is MemoryStream memory ? memory.ToArray() : [];
+		}
+		catch (HttpRequestException error)
+		{
+			throw new IOException("The update server could not be reached.", error);
+		}
+		catch (OperationCanceledException error) when (!token.IsCancellationRequested)
+		{
+			throw new IOException("The update server did not answer in time.", error);
+		}
+	}
+
+	/// <summary>Each installation falls in a fixed bucket from 0 to 99, taken from its id.</summary>
+	private static bool InRollout(int rollout, string installationId) =>
+		BitConverter.ToUInt32(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(installationId ?? ""))) % 100 < rollout;
+
+	public void SetEnabled(bool value)
+	{
+		using (install.Lock()) install.Preferences(install.Preferences() with { Enabled = value });
+		Enabled = value;
+	}
+
+	public async Task ChangeChannelAsync(string channel, CancellationToken token)
+	{
+		await gate.WaitAsync(token);
+		try
+		{
+			await Task.Run(() => install.ChangeChannel(channel), token);
+			Refresh();
+			SetStatus(UpdateReady ? "An update is ready. Restart Companion to install it." : "Checking the " + Channel + " channel…");
+		}
+		finally
+		{
+			gate.Release();
+		}
+	}
+
+	/// <summary>Starts the updater to install the staged update and relaunch; false when none applies.</summary>
+	public bool RestartToInstall()
+	{
+		Refresh();
+		return UpdateReady && install.StartExitHelper(restart: true);
+	}
+
+	private void Refresh()
+	{
+		var preferences = install.Preferences();
+		Enabled = preferences.Enabled;
+		Channel = preferences.Channel;
+		try
+		{
+			UpdateReady = install.HasPendingUpdate() && install.PendingDigestForRestart().Length > 0;
+		}
+		catch (Exception error) when (Installation.Expected(error))
+		{
+			UpdateReady = false;
+		}
+	}
+
+	private void SetStatus(string status)
+	{
+		Status = status;
+		StatusChanged?.Invoke(status);
+	}
+
+	/// <summary>
+	/// Stops the loop and, as the installer's consent promises, lets the updater install a staged
+	/// update once Companion has quit.
+	/// </summary>
+	public void Dispose()
+	{
+		stop.Cancel();
+		try
+		{
+			install.StartExitHelper();
+		}
+		catch (Exception error) when (Installation.Expected(error)) { }
+		http.Dispose();
+	}
+}

@@ -338,7 +338,7 @@ namespace Lanlevex.Companion.ViewModels
         private ICommand steamConnectCommand;
         private ICommand steamSyncCommand;
         private ICommand steamRefreshCommand;
-        private string updateMessage = "";
+        private string updateMessage;
         private bool updateActionRunning;
         private bool channelChangeRunning;
         private ICommand changeUpdateChannelCommand;
