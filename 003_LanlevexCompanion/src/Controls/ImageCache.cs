@@ -108,7 +108,7 @@ internal static class ImageCache {
         // Bgra8888 premultiplied matches Pbgra32, so the pixels copy across unchanged.
         var info = new SKImageInfo(size.Width, size.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
         using var decoded = new SKBitmap(info);
-        if (codec.GetPixels(info, decoded.GetPixels(), decoded.RowBytes) != SKCodecResult.Success) return null;
+        if (codec.GetPixels(info, decoded.GetPixels(), decoded.RowBytes, SKCodecOptions.Default) != SKCodecResult.Success) return null;
         var image = BitmapSource.Create(info.Width, info.Height, 96, 96, PixelFormats.Pbgra32, null,
             decoded.GetPixels(), decoded.RowBytes * info.Height, decoded.RowBytes);
         image.Freeze();

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Threading;
 using Lanlevex.Companion.Controls;
-using Lanlevex.Companion.Models;
 using Lanlevex.Companion.ViewModels;
 
 namespace Lanlevex.Companion.Services;

@@ -122,6 +122,56 @@ public sealed partial class MainViewModel : Observable, IDisposable
         await RequestSteamAsync("steamConnect");
     }
 
+    private async Task RequestSteamAsync(string action)
+    {
+        if (steamBusy || preview || !Connected) return;
+        var owner = state.Identity;
+        var ownerUid = owner?.Uid;
+        steamBusy = true;
+        steamActionError = "";
+        SteamStateChanged();
+        try
+        {
+            await network.WaitAsync(stop.Token);
+            JsonElement reply;
+            try { reply = await api.SendAsync(state, action, new { }, stop.Token); }
+            finally { network.Release(); }
+            if (!Owns(owner, ownerUid)) return;
+            steamKnown = true;
+            steamLinked = reply.TryGetProperty("linked", out var linked) && linked.ValueKind == JsonValueKind.True;
+            steamPersona = SteamText(reply, "persona");
+            steamSyncStatus = SteamText(reply, "syncStatus");
+            steamSyncError = SteamText(reply, "syncError");
+            steamMatched = reply.TryGetProperty("matched", out var matched) && matched.TryGetInt32(out var count) ? count : 0;
+            // A library sync is watched for ten minutes, so the settings keep refreshing while it runs.
+            if (action == "steamLibrarySync") steamImportWatchUntil = Now() + 10 * 60_000;
+            if (steamLinked) steamSignIn = null;
+            else if (Uri.TryCreate(SteamText(reply, "signInUrl"), UriKind.Absolute, out var link) && link.Scheme == Uri.UriSchemeHttps
+                && reply.TryGetProperty("signInExpiresAt", out var expires) && expires.TryGetInt64(out var expiresAt))
+            {
+                steamSignIn = link;
+                steamLinkExpiresAt = expiresAt;
+                if (action == "steamConnect") LaunchSteamSignIn();
+            }
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+        catch (ApiException error) { steamActionError = error.Message; }
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or IOException
+            or UnauthorizedAccessException or InvalidOperationException)
+        {
+            steamActionError = "Couldn't reach Steam right now. Try again in a moment.";
+        }
+        finally
+        {
+            steamRefreshAt = Now() + SteamRefreshIntervalMs;
+            steamBusy = false;
+            if (!disposed) SteamStateChanged();
+        }
+    }
+
+    private static string SteamText(JsonElement reply, string name) =>
+        reply.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
+
     private void LaunchSteamSignIn()
     {
         if (steamSignIn is null) return;
@@ -319,9 +369,8 @@ private static readonly long DeferLimitMs = 30L * 60 * 1000;
         var alwaysIgnored = IsIgnoredRule(rule) || (rule is null && IsKnownIgnoredPath(path));
         return programPickerPurpose switch
         {
-            ProgramPickerPurpose.AlwaysIgnore => !alwaysIgnored,
-            ProgramPickerPurpose.ForgetIgnore => rule is { Blocked: false, Provisional: false, PerSession: false },
-            ProgramPickerPurpose.RepairIgnored => string.Equals(Path.GetFileName(path), repairingIgnoredRule?.FileName,
+            ProgramPickerPurpose.Ignore => !alwaysIgnored,
+            ProgramPickerPurpose.RepairIgnore => string.Equals(Path.GetFileName(path), repairingIgnoredRule?.FileName,
                 StringComparison.OrdinalIgnoreCase),
             _ => !alwaysIgnored && !DetectionPolicy.IsExcluded(Path.GetFileNameWithoutExtension(path)),
         };

@@ -28,7 +28,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     /// Keys are executable paths, compared without case as Windows paths are. For example,
     /// C:\Games\A.exe and c:\games\a.exe share one entry.
     /// </summary>
-    readonly Dictionary<string, (ProcessRun run, double earned)> focus = new(StringComparer.OrdinalIgnoreCase);
+    readonly Dictionary<string, (ProcessRun Run, double Seconds)> focus = new(StringComparer.OrdinalIgnoreCase);
     readonly HashSet<string> resolving = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, Task<ExeDetails>> ignoredIdentityReads = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, long> ignoredIdentityRetryAt = new(StringComparer.OrdinalIgnoreCase);

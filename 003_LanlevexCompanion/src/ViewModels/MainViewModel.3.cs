@@ -595,6 +595,38 @@ public sealed partial class MainViewModel : Observable, IDisposable
     return Environment.OSVersion.Version.Build >= 22000 ? "Windows 11" : "Windows 10";
   }
 
+  async Task NewCodeAsync()
+  {
+    // Like polling, asking for a code only runs while the network is free.
+    if (!await network.WaitAsync(0)) return;
+    try
+    {
+      if (state.Identity is null)
+      {
+        state.Identity = CompanionApi.NewIdentity();
+        Save();
+      }
+      var next = PairingCode.Create();
+      var response = await api.SendAsync(state, "pair", new
+      {
+        secretHash = next.SecretHash, shortHash = next.ShortHash, computerName = state.ComputerName, operatingSystem = OperatingSystem()
+      }, stop.Token);
+      SetCode(next, response.GetProperty("expiresAt").GetInt64());
+    }
+    catch (ApiException error)
+    {
+      PairError = error.Message;
+      nextCodeAttempt = Now() + error.PairingRetrySeconds * 1000L;
+    }
+    catch (Exception error) when (error is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException
+      or JsonException or KeyNotFoundException or InvalidOperationException)
+    {
+      // Other failures retry quietly on a later tick.
+      nextCodeAttempt = Now() + 10_000;
+    }
+    finally { network.Release(); }
+  }
+
   void SetCode(PairingCode next, long expiresAt)
   {
     PairError = "";

@@ -11,6 +11,9 @@ public sealed partial class MainViewModel : Observable, IDisposable
 {
     // Inspection, network calls and saving all happen away from the monitor. Every await is followed by the
     // ownership check below, so a process which closed during a call cannot overwrite a replacement.
+    private bool Owns(DeviceIdentity? owner, string? ownerUid) =>
+        !disposed && ReferenceEquals(owner, state.Identity) && state.Identity?.Uid == ownerUid;
+
     private async Task ResolveAsync(WindowObservation observed, double alreadyPlayed)
     {
         string path = observed.Path;
@@ -25,7 +28,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         string? ownerUid = owner?.Uid;
         try
         {
-            ExeDetails details = await Task.Run(() => ExecutableInspector.Inspect(path), stop.Token);
+            ExeDetails details = await Task.Run(() => ExeInspector.Inspect(path), stop.Token);
             if (!Owns(owner, ownerUid)) return;
             string appIdentity = AppIdentity.From(details);
             // Identity-based ignores are checked only after the inspection, because the signer
@@ -70,7 +73,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                 // The rule's source prefers the catalog source and falls back to the match tier,
                 // so SourceText still has something to describe.
                 AddRule(new(path, game.Id, game.Name, false, false, "", result.Source ?? result.Tier,
-                    coverUrl: game.CoverUrl ?? "", details: details));
+                    CoverUrl: game.CoverUrl ?? "", Details: details));
                 nextRunningGamesScan = 0; // start running-game automation from the recognized game too
                 if (!HasActiveSessions) ShowToast(true, game.Name, SourceText(result.Source),
                     new(game.Name, game.CoverUrl), path);
@@ -78,7 +81,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             else
             {
                 string title = details.BestTitle;
-                AddRule(new(path, "", title, details: details));
+                AddRule(new(path, "", title, Details: details));
                 // Any older pending entry for the same path, compared case-insensitively, is
                 // replaced, so each program appears once. The list is capped at 100 entries; the
                 // oldest is dropped first, e.g. adding a 101st removes index 0.
@@ -144,7 +147,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         // discarded rather than relabelled. This is because its time so far belonged to the
         // previous game. In every other case the running session is simply reassigned.
         if (futureOnly && active != null && rule != null && !rule.Provisional && rule.GameId != game.Id)
-            EndSession(active, persist: false, discard: true);
+            EndSession(active, skipRelaunch: false, keepTime: false);
         else active?.Tracker.Reassign(game.Id, game.Name, game.CoverUrl ?? "");
         // A current executable is readable even when an older release's stale probe already failed.
         ignoredIdentityReads.Remove(path);
@@ -199,7 +202,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             // a game and reached the minimum is still queued, so ignoring a program never loses
             // time that was already recognized.
             var removed = active.Tracker.Finish();
-            EndSession(active, persist: false, discard: false);
+            EndSession(active, skipRelaunch: false, keepTime: false);
             if (removed is { GameId.Length: > 0 } && removed.ActiveSeconds >= MinimumSeconds)
                 Enqueue(removed);
         }
@@ -210,8 +213,8 @@ public sealed partial class MainViewModel : Observable, IDisposable
         // read below fills it in.
         string identity = verifiedIdentity ?? (oldRule?.ApplicationIdentity is { Length: > 0 } known
             ? known : AppIdentity.From(details));
-        var rule = new TrackingRule(path, "", "", ignored: true,
-            applicationIdentity: identity);
+        var rule = new TrackingRule(path, "", "", Blocked: true,
+            Identity: identity);
         ignoredIdentityReads.Remove(path);
         ignoredIdentityRetryAt.Remove(path);
         AddRule(rule);
@@ -295,7 +298,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         // metadata read, and a fresh mismatch answer must not be mistaken for the original read failing.
         if (!ignoredIdentityReads.TryGetValue(rule.Path, out var inspection))
         {
-            inspection = Task.Run(() => ExecutableInspector.Inspect(rule.Path), stop.Token);
+            inspection = Task.Run(() => ExeInspector.Inspect(rule.Path), stop.Token);
             ignoredIdentityReads[rule.Path] = inspection;
         }
         ExeDetails details;
@@ -524,7 +527,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         selectedSession?.Refresh();
         // The hero shows the first state that applies, in this order: paused, then active, then
         // recently saved, then idle.
-        Hero = Paused ? Hero.Paused : HasActiveSessions ? Hero.Active : Now() < savedUntil ? Hero.Saved : Hero.Idle;
+        Hero = Paused ? Hero.Paused : HasActiveSessions ? Hero.Playing : Now() < savedUntil ? Hero.Saved : Hero.Ready;
         foreach (var property in new[] { nameof(CurrentTitle), nameof(CurrentCover), nameof(CurrentNeedsGame),
             nameof(CurrentHasGame), nameof(CurrentMatchText), nameof(CurrentLabel), nameof(HasCurrentLabel),
             nameof(Clock), nameof(ThresholdFraction), nameof(ThresholdText), nameof(ThresholdReached),

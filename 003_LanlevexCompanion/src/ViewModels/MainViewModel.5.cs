@@ -112,8 +112,8 @@ public sealed partial class MainViewModel : Observable, IDisposable
 
     void ShowChoices(IEnumerable<CatalogGame> games, bool suggestions)
     {
-        // At most eight choices are shown; indexes 0 to 7 give each item its position.
-        var items = games.Take(8).Select((game, i) => new ChoiceItem(game, i)).ToList();
+        // At most eight choices are shown.
+        var items = games.Take(8).Select(game => new ChoiceItem { Game = game }).ToList();
         foreach (var item in items)
         {
             // Each command captures its own item, so selecting one deselects all the others in the
@@ -123,7 +123,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             {
                 foreach (var other in Choices)
                 {
-                    other.IsSelected = other == captured;
+                    other.Selected = other == captured;
                 }
                 SelectedChoice = captured;
                 Changed(nameof(CanConfirm));
@@ -426,16 +426,16 @@ public sealed partial class MainViewModel : Observable, IDisposable
         state.AskedStartup = true;
         state.History.AddRange(
         [
-            Prior("h1", "1", "Path of Exile", 13, 0, 0, 48, "Checkpoint suggestion sent to your phone"),
-            Prior("h2", "2", "Diablo II", 2, 1, 20, 96, "Checkpoint saved"),
-            Prior("h3", "3", "Cyberpunk 2077", 24, 1, 22, 64, "Synced"),
-            Prior("h4", "4", "Wizardry 8", 11, 2, 21, 52, "Synced", "Expert party"),
-            Prior("h5", "1", "Path of Exile", 13, 3, 19, 141, "Synced"),
-            Prior("h6", "5", "RollerCoaster Tycoon 2", 4, 4, 18, 37, "Synced"),
-            Prior("h7", "2", "Diablo II", 2, 5, 20, 83, "Synced"),
-            Prior("h8", "6", "DOOM", 8, 6, 22, 45, "Synced"),
-            Prior("h9", "3", "Cyberpunk 2077", 24, 8, 21, 190, "Synced"),
-            Prior("h10", "4", "Wizardry 8", 11, 10, 20, 75, "Synced")
+            PreviewSession("h1", "1", "Path of Exile", 13, 0, 0, 48, "Checkpoint suggestion sent to your phone"),
+            PreviewSession("h2", "2", "Diablo II", 2, 1, 20, 96, "Checkpoint saved"),
+            PreviewSession("h3", "3", "Cyberpunk 2077", 24, 1, 22, 64, "Synced"),
+            PreviewSession("h4", "4", "Wizardry 8", 11, 2, 21, 52, "Synced", "Expert party"),
+            PreviewSession("h5", "1", "Path of Exile", 13, 3, 19, 141, "Synced"),
+            PreviewSession("h6", "5", "RollerCoaster Tycoon 2", 4, 4, 18, 37, "Synced"),
+            PreviewSession("h7", "2", "Diablo II", 2, 5, 20, 83, "Synced"),
+            PreviewSession("h8", "6", "DOOM", 8, 6, 22, 45, "Synced"),
+            PreviewSession("h9", "3", "Cyberpunk 2077", 24, 8, 21, 190, "Synced"),
+            PreviewSession("h10", "4", "Wizardry 8", 11, 10, 20, 75, "Synced")
         ]);
         // One rule per distinct sample path, taking the game from its first history entry.
         foreach (var name in state.History.Select(h => h.Path).Distinct().ToArray())

@@ -717,7 +717,7 @@ public sealed partial class MainViewModel :
             save: edited =>
                 SaveDraft(edited),
             discard: DiscardDraft,
-            ready: KeepDraft
+            keep: KeepDraft
         );
 
         activeCheckpointEditor = editor;

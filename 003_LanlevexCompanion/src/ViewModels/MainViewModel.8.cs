@@ -217,6 +217,11 @@ public sealed partial class MainViewModel : Observable, IDisposable
         return false;
     }
 
+    // Platform names and capability keys are compared by their letters and digits alone, so
+    // "PlayStation 5", "playstation_5" and "PLAYSTATION-5" are one key.
+    static string NormalizeCapabilityKey(string value) =>
+        new(value.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+
     async Task SaveOwnershipAsync()
     {
         if (!OwnershipCanSave || ownershipSessionId.Length == 0 || ownershipIdentity is null) { return; }

@@ -55,15 +55,9 @@ public sealed partial class MainViewModel : Observable, IDisposable
             .Concat(recentApps.Select(static app => app.Path))
             .Concat(state.RecentPrograms)
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .Where(NewChoice)
+            .Where(CanPickProgram)
             .Take(30);
-        AppChoices.Replace(programs.Select(path => new AppChoice
-        {
-            Title = ProgramName(path),
-            Detail = Shorten(path),
-            Icon = WindowMonitor.Icon(path),
-            Path = path,
-        }));
+        AppChoices.Replace(programs.Select(CreateProgramChoice));
     }
     private async Task BrowseAsync()
     {
@@ -155,7 +149,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         ExeDetails details;
         try
         {
-            details = await Task.Run(() => new ExeDetails(path), stop.Token);
+            details = await Task.Run(() => ExeInspector.Inspect(path), stop.Token);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException
             or System.Security.SecurityException or OperationCanceledException)
@@ -307,8 +301,8 @@ public sealed partial class MainViewModel : Observable, IDisposable
             item.Observation = item.Observation with { Foreground = foregroundRun == item.Process };
             RecordedSession? finished = item.Tracker.Tick(
                 item.Paused ? null : item.Observation, state.Rules, now, sampleAt,
-                isPresence: false, foreground: true, trackGamesInBackground: TrackGamesInBackground,
-                announcePresence: true);
+                suspended: false, running: true, trackInBackground: TrackGamesInBackground,
+                keepOpenWhileRunning: true);
             item.SampledAt = sampleAt;
             if (finished is not null)
             {
@@ -399,7 +393,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     {
         var item = new ActiveSessionItem(this, observation) { SampledAt = sampleAt };
         item.Tracker.Tick(observation, state.Rules, now, sampleAt,
-            isPresence: false, foreground: true, trackGamesInBackground: TrackGamesInBackground, announcePresence: true);
+            suspended: false, running: true, trackInBackground: TrackGamesInBackground, keepOpenWhileRunning: true);
         item.Refresh();
         int order = OrderFor(observation.Path);
         // Inserted after every session whose rank is lower or equal, so unranked sessions

@@ -290,13 +290,13 @@ namespace Lanlevex.Companion.ViewModels
         private bool toldQueueFull;
         private bool savingBatch;
         private double lastTickAt;
-        private (ProcessRun Process, string Title, double Value)? seed;
+        private (ProcessRun Process, string Path, double Seconds)? seed;
         private long nextSync, nextPoll, nextCodeAttempt, lastSave, lastSyncAt, savedUntil, toastUntil;
         private long nextRunningGamesScan;
         private int failures, rotations;
         private string lastActiveGame; private RecordedSession lastSaved;
-        private PairingCode code; private long codeExpiresAt; private Screen screen = Screen.Connection; private bool showShortCode, codeExpired;
-        private Hero hero = new(0, 0, null, ""); private bool editingLabel;
+        private PairingCode code; private long codeExpiresAt; private Screen screen = Screen.Pair; private bool showShortCode, codeExpired;
+        private Hero hero = Hero.Ready; private bool editingLabel;
         private bool toastVisible, toastRecognized, toastInfo;
         private bool sheetOpen, sheetPickingApp, sheetBusy, sheetCorrection;
         private string sheetSession; private ChoiceItem selectedChoice; private bool sheetRecording;

@@ -180,7 +180,7 @@ public sealed class AsyncCommand : ICommand
 	}
 }
 
-public sealed record Cover(string Title, string? Url)
+public sealed record Cover(string Title, string? Url = null)
 {
 	public const string BundledPosters = "pack://application:,,,/Assets/Posters/";
 	private static readonly (string Top, string Bottom)[] Tints = {

@@ -1,6 +1,5 @@
 using System.Windows.Threading;
 using Lanlevex.Companion.Controls;
-using Lanlevex.Companion.Models;
 using Lanlevex.Companion.Services;
 using Lanlevex.Companion.Updates;
 
