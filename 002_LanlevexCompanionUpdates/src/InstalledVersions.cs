@@ -96,7 +96,7 @@ public sealed partial class Installation
   /// The name includes the user SID so each Windows user has a separate instance. Builds with a
   /// verification key use a separate name so tests do not collide with a real install.
   /// </summary>
-  private string RunningAppName => "Local\\Lanlevex.Companion."+(verificationKey == null ? "" : "UpdateTests.")+WindowsIdentity.GetCurrent().User!.Value;
+  public string RunningAppName => "Local\\Lanlevex.Companion."+(verificationKey == null ? "" : "UpdateTests.")+WindowsIdentity.GetCurrent().User!.Value;
   /// <summary>
   /// Holding the app's named mutex proves no instance is running, so files are never swapped under
   /// a live process. An abandoned mutex still counts as owned.
