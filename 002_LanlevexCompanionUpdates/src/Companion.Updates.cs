@@ -97,6 +97,7 @@ public static class ReleaseProtocol
 public sealed class UpdateClient : IDisposable
 {
 	private const int MetadataLimit = 65536;
+	private const string ReadyStatus = "An update is ready. Restart Companion to install it.";
 	private static readonly TimeSpan FirstCheckDelay = TimeSpan.FromMinutes(1);
 	private static readonly TimeSpan LoopInterval = TimeSpan.FromHours(1);
 	private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(6);
@@ -120,7 +121,7 @@ public sealed class UpdateClient : IDisposable
 		this.install = install;
 		http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(10) };
 		Refresh();
-		Status = UpdateReady ? "An update is ready. Restart Companion to install it." : null;
+		Status = UpdateReady ? ReadyStatus : null;
 	}
 
 	/// <summary>Starts the background loop that checks while automatic updates are on.</summary>
@@ -160,8 +161,12 @@ public sealed class UpdateClient : IDisposable
 		await gate.WaitAsync(token);
 		try
 		{
-			var preferences = install.Preferences();
-			using (install.Lock()) install.Preferences(install.Preferences() with { LastAttempt = DateTimeOffset.UtcNow });
+			UpdatePreferences preferences;
+			using (install.Lock())
+			{
+				preferences = install.Preferences();
+				install.Preferences(preferences with { LastAttempt = DateTimeOffset.UtcNow });
+			}
 			var release = install.VerifyRemote(await DownloadAsync(ReleaseProtocol.Feed(preferences.Channel), MetadataLimit, null, token), preferences.Channel);
 			var state = install.ReadState() ?? throw new InvalidOperationException("Companion is not installed.");
 			if (state.Active == Installation.Id(release) || (install.HasPendingUpdate() && preferences.HighestDigest == release.Digest)
@@ -169,7 +174,7 @@ public sealed class UpdateClient : IDisposable
 				|| !InRollout(release.Manifest.Rollout, preferences.InstallationId))
 			{
 				Refresh();
-				SetStatus(UpdateReady ? "An update is ready. Restart Companion to install it." : "Companion is up to date.");
+				SetStatus(UpdateReady ? ReadyStatus : "Companion is up to date.");
 				return;
 			}
 			var package = Path.Combine(Path.GetTempPath(), "Lanlevex-update-" + Guid.NewGuid().ToString("N") + ".zip");
@@ -241,7 +246,7 @@ public sealed class UpdateClient : IDisposable
 		{
 			await Task.Run(() => install.ChangeChannel(channel), token);
 			Refresh();
-			SetStatus(UpdateReady ? "An update is ready. Restart Companion to install it." : "Checking the " + Channel + " channel…");
+			SetStatus(UpdateReady ? ReadyStatus : "Checking the " + Channel + " channel…");
 		}
 		finally
 		{

@@ -40,7 +40,7 @@ public sealed class WindowMonitor
         var found = new List<WindowObservation>();
         var tracked = rules.Where(rule => !rule.Blocked).ToList();
         if (tracked.Count == 0 || max <= 0) return found;
-        var windows = NativeMethods.TopLevelWindows();
+        List<(nint Window, uint ProcessId)>? windows = null;
         foreach (var process in Process.GetProcesses())
         {
             using (process)
@@ -49,6 +49,7 @@ public sealed class WindowMonitor
                 if (exclude.Contains(info.Path) || found.Any(game => game.Path.Equals(info.Path, StringComparison.OrdinalIgnoreCase))) continue;
                 var rule = tracked.FirstOrDefault(r => r.Matches(info.Path));
                 if (rule is null) continue;
+                windows ??= NativeMethods.TopLevelWindows();
                 var window = windows.FirstOrDefault(w => w.ProcessId == process.Id).Window;
                 found.Add(new(info.Path, window == 0 ? rule.GameName : Format.Clean(NativeMethods.WindowTitle(window), 200), process.Id, info.StartedAt,
                     window != 0 && NativeMethods.CoversMonitor(window), false));

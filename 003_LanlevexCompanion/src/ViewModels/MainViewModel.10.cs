@@ -139,14 +139,14 @@ public sealed partial class MainViewModel : Observable, IDisposable
             if (!Owns(owner, ownerUid)) return;
             steamKnown = true;
             steamLinked = reply.TryGetProperty("linked", out var linked) && linked.ValueKind == JsonValueKind.True;
-            steamPersona = SteamText(reply, "persona");
-            steamSyncStatus = SteamText(reply, "syncStatus");
-            steamSyncError = SteamText(reply, "syncError");
+            steamPersona = Text(reply, "persona");
+            steamSyncStatus = Text(reply, "syncStatus");
+            steamSyncError = Text(reply, "syncError");
             steamMatched = reply.TryGetProperty("matched", out var matched) && matched.TryGetInt32(out var count) ? count : 0;
             // A library sync is watched for ten minutes, so the settings keep refreshing while it runs.
             if (action == "steamLibrarySync") steamImportWatchUntil = Now() + 10 * 60_000;
             if (steamLinked) steamSignIn = null;
-            else if (Uri.TryCreate(SteamText(reply, "signInUrl"), UriKind.Absolute, out var link) && link.Scheme == Uri.UriSchemeHttps
+            else if (Uri.TryCreate(Text(reply, "signInUrl"), UriKind.Absolute, out var link) && link.Scheme == Uri.UriSchemeHttps
                 && reply.TryGetProperty("signInExpiresAt", out var expires) && expires.TryGetInt64(out var expiresAt))
             {
                 steamSignIn = link;
@@ -168,9 +168,6 @@ public sealed partial class MainViewModel : Observable, IDisposable
             if (!disposed) SteamStateChanged();
         }
     }
-
-    private static string SteamText(JsonElement reply, string name) =>
-        reply.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
 
     private void LaunchSteamSignIn()
     {

@@ -9,11 +9,11 @@ namespace Lanlevex.Companion.ViewModels;
 
 public sealed partial class MainViewModel : Observable, IDisposable
 {
-    // Inspection, network calls and saving all happen away from the monitor. Every await is followed by the
-    // ownership check below, so a process which closed during a call cannot overwrite a replacement.
     private bool Owns(DeviceIdentity? owner, string? ownerUid) =>
         !disposed && ReferenceEquals(owner, state.Identity) && state.Identity?.Uid == ownerUid;
 
+    // Inspection, network calls and saving all happen away from the monitor. Every await is followed by the
+    // ownership check below, so a process which closed during a call cannot overwrite a replacement.
     private async Task ResolveAsync(WindowObservation observed, double alreadyPlayed)
     {
         string path = observed.Path;
