@@ -108,7 +108,7 @@ public sealed class UpdateClient : IDisposable
 	private Task? loop;
 
 	public event Action<string>? StatusChanged;
-	public string? Status { get; private set; }
+	public string Status { get; private set; }
 	public bool UpdateReady { get; private set; }
 	public bool Enabled { get; private set; }
 	public string Channel { get; private set; } = "stable";
@@ -121,7 +121,7 @@ public sealed class UpdateClient : IDisposable
 		this.install = install;
 		http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(10) };
 		Refresh();
-		Status = UpdateReady ? ReadyStatus : null;
+		Status = UpdateReady ? ReadyStatus : "";
 	}
 
 	/// <summary>Starts the background loop that checks while automatic updates are on.</summary>
@@ -149,11 +149,11 @@ public sealed class UpdateClient : IDisposable
 		catch (OperationCanceledException) when (token.IsCancellationRequested) { }
 	}
 
-	/// <summary>Checks at once, whether or not automatic updates are on.</summary>
+	/// <summary>Checks at once, whether or not automatic updates are on, away from the caller's thread.</summary>
 	public async Task CheckManuallyAsync(CancellationToken token)
 	{
 		using var both = CancellationTokenSource.CreateLinkedTokenSource(token, stop.Token);
-		await CheckAsync(both.Token);
+		await Task.Run(() => CheckAsync(both.Token), both.Token);
 	}
 
 	private async Task CheckAsync(CancellationToken token)

@@ -10,11 +10,13 @@ public sealed class UpdateClientTests : IDisposable
     {
         public readonly Dictionary<string, byte[]> Bodies = [];
         public readonly List<string> Requested = [];
+        public readonly List<SynchronizationContext?> Contexts = [];
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
         {
             var address = request.RequestUri!.ToString();
             Requested.Add(address);
+            Contexts.Add(SynchronizationContext.Current);
             return Task.FromResult(Bodies.TryGetValue(address, out var body)
                 ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) }
                 : new HttpResponseMessage(HttpStatusCode.NotFound));
@@ -44,9 +46,17 @@ public sealed class UpdateClientTests : IDisposable
         var client = new UpdateClient(install, feed);
         string? raised = null;
         client.StatusChanged += status => raised = status;
+        Assert.Equal("", client.Status);
 
-        await client.CheckManuallyAsync(CancellationToken.None);
+        // The caller's context (the window's, in the app) must not run the check.
+        var previous = SynchronizationContext.Current;
+        var caller = new SynchronizationContext();
+        SynchronizationContext.SetSynchronizationContext(caller);
+        var check = client.CheckManuallyAsync(CancellationToken.None);
+        SynchronizationContext.SetSynchronizationContext(previous);
+        await check;
 
+        Assert.DoesNotContain(caller, feed.Contexts);
         Assert.True(client.UpdateReady);
         Assert.True(install.HasPendingUpdate());
         Assert.Equal(client.Status, raised);
