@@ -62,10 +62,14 @@ public static class ExeInspector
         return "";
     }
 
-    /// <summary>The uninstall entry whose install location holds the file.</summary>
+    /// <summary>
+    /// The uninstall entry whose install location holds the file; the deepest location wins, so a
+    /// launcher's entry does not name the games inside its folder.
+    /// </summary>
     private static (string Name, string Publisher) UninstallEntry(string path)
     {
         const string uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+        var (best, deepest) = (("", ""), 0);
         foreach (var (hive, view) in new[] { (RegistryHive.CurrentUser, RegistryView.Default), (RegistryHive.LocalMachine, RegistryView.Registry64), (RegistryHive.LocalMachine, RegistryView.Registry32) })
         {
             try
@@ -78,12 +82,12 @@ public static class ExeInspector
                     using var entry = entries.OpenSubKey(name);
                     if (entry?.GetValue("InstallLocation") is not string location || location.Trim().Trim('"').Length < 4) continue;
                     var folder = Path.TrimEndingDirectorySeparator(location.Trim().Trim('"')) + Path.DirectorySeparatorChar;
-                    if (path.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
-                        return ((entry.GetValue("DisplayName") as string ?? "").Trim(), (entry.GetValue("Publisher") as string ?? "").Trim());
+                    if (folder.Length > deepest && path.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+                        (best, deepest) = (((entry.GetValue("DisplayName") as string ?? "").Trim(), (entry.GetValue("Publisher") as string ?? "").Trim()), folder.Length);
                 }
             }
             catch (System.Security.SecurityException) { }
         }
-        return ("", "");
+        return best;
     }
 }

@@ -6,15 +6,15 @@ namespace Lanlevex.Companion.Services;
 public static class StartupFailure
 {
     /// <summary>
-    /// Appends the error to a report in the companion's data folder. A failure to write is swallowed
-    /// so it cannot hide the original error.
+    /// Writes the error to a report in the companion's data folder, replacing the previous one. A
+    /// failure to write is swallowed so it cannot hide the original error.
     /// </summary>
     public static void WriteReport(StartupStage stage, Exception error)
     {
         try
         {
             Directory.CreateDirectory(LocalStore.DefaultFolder);
-            File.AppendAllText(Path.Combine(LocalStore.DefaultFolder, "errors.txt"),
+            File.WriteAllText(Path.Combine(LocalStore.DefaultFolder, "errors.txt"),
                 $"{DateTimeOffset.UtcNow:O} {stage}{Environment.NewLine}{error}{Environment.NewLine}{Environment.NewLine}");
         }
         catch (Exception failure) when (Installation.Expected(failure))

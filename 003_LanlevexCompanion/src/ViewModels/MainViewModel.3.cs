@@ -615,6 +615,8 @@ public sealed partial class MainViewModel : Observable, IDisposable
     }
     catch (ApiException error)
     {
+      // A failed request leaves no code, so a rotation waits like a first code does.
+      code = null; QrPayload = "";
       PairError = error.Message;
       nextCodeAttempt = Now() + error.PairingRetrySeconds * 1000L;
     }
@@ -622,6 +624,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
       or JsonException or KeyNotFoundException or InvalidOperationException)
     {
       // Other failures retry quietly on a later tick.
+      code = null; QrPayload = "";
       nextCodeAttempt = Now() + 10_000;
     }
     finally { network.Release(); }

@@ -147,7 +147,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         // discarded rather than relabelled. This is because its time so far belonged to the
         // previous game. In every other case the running session is simply reassigned.
         if (futureOnly && active != null && rule != null && !rule.Provisional && rule.GameId != game.Id)
-            EndSession(active, skipRelaunch: false, keepTime: false);
+            EndSession(active, skipRelaunch: true, keepTime: false);
         else active?.Tracker.Reassign(game.Id, game.Name, game.CoverUrl ?? "");
         // A current executable is readable even when an older release's stale probe already failed.
         ignoredIdentityReads.Remove(path);

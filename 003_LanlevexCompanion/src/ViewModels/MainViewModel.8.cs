@@ -202,13 +202,13 @@ public sealed partial class MainViewModel : Observable, IDisposable
     {
         capability = default;
         if (capabilities.ValueKind != JsonValueKind.Object) { return false; }
-        var normalizedPlatform = NormalizeCapabilityKey(platformName);
+        var normalizedPlatform = GameMatcher.Key(platformName, false);
         foreach (var property in capabilities.EnumerateObject())
         {
             if (property.Value.ValueKind != JsonValueKind.Object) { continue; }
-            // Keys match either case-insensitively as given or after NormalizeCapabilityKey on
+            // Keys match either case-insensitively as given or after GameMatcher.Key on
             // both sides. The first matching object-valued property wins.
-            if (string.Equals(property.Name, platformName, StringComparison.OrdinalIgnoreCase) || string.Equals(NormalizeCapabilityKey(property.Name), normalizedPlatform, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(property.Name, platformName, StringComparison.OrdinalIgnoreCase) || string.Equals(GameMatcher.Key(property.Name, false), normalizedPlatform, StringComparison.OrdinalIgnoreCase))
             {
                 capability = property.Value;
                 return true;
@@ -216,11 +216,6 @@ public sealed partial class MainViewModel : Observable, IDisposable
         }
         return false;
     }
-
-    // Platform names and capability keys are compared by their letters and digits alone, so
-    // "PlayStation 5", "playstation_5" and "PLAYSTATION-5" are one key.
-    static string NormalizeCapabilityKey(string value) =>
-        new(value.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
 
     async Task SaveOwnershipAsync()
     {
