@@ -17,6 +17,7 @@ public partial class MainWindow : Window
     private readonly MainViewModel model;
     private nint handle;
     private bool capturing;
+    private (object Element, Point At)? pressed;
 
     public MainWindow(MainViewModel model)
     {
@@ -59,6 +60,28 @@ public partial class MainWindow : Window
             handled = true;
         }
         return 0;
+    }
+
+    private void SessionPressed(object sender, MouseButtonEventArgs e) => pressed = (sender, e.GetPosition(this));
+
+    /// <summary>Dragging a pressed active session far enough starts moving it.</summary>
+    private void SessionDragged(object sender, MouseEventArgs e)
+    {
+        if (pressed is not { } start || start.Element != sender || e.LeftButton != MouseButtonState.Pressed) return;
+        var moved = e.GetPosition(this) - start.At;
+        if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+        pressed = null;
+        var element = (FrameworkElement)sender;
+        element.ReleaseMouseCapture();
+        DragDrop.DoDragDrop(element, element.DataContext, DragDropEffects.Move);
+    }
+
+    /// <summary>A session dropped on another goes before it, or after it when dropped on its lower half.</summary>
+    private void SessionDropped(object sender, DragEventArgs e)
+    {
+        var target = (FrameworkElement)sender;
+        if (e.Data.GetData(typeof(ActiveSessionItem)) is ActiveSessionItem source && target.DataContext is ActiveSessionItem item)
+            model.MoveSession(source, item, e.GetPosition(target).Y > target.ActualHeight / 2);
     }
 
     /// <summary>While capturing, the next key press with its modifiers becomes the shortcut; Esc cancels.</summary>
