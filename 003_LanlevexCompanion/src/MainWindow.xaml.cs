@@ -67,7 +67,7 @@ public partial class MainWindow : Window
     /// <summary>Dragging a pressed active session far enough starts moving it.</summary>
     private void SessionDragged(object sender, MouseEventArgs e)
     {
-        if (pressed is not { } start || start.Element != sender || e.LeftButton != MouseButtonState.Pressed) return;
+        if (pressed is not { } start || start.Element != sender || e.LeftButton != MouseButtonState.Pressed || !((UIElement)sender).IsMouseCaptured) return;
         var moved = e.GetPosition(this) - start.At;
         if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
         pressed = null;
