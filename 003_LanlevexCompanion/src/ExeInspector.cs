@@ -1,7 +1,7 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
 using Lanlevex.Companion.Core;
 using Lanlevex.Companion.Integrations;
+using Lanlevex.Companion.Updates;
 using Microsoft.Win32;
 
 namespace Lanlevex.Companion;
@@ -12,13 +12,11 @@ public static class ExeInspector
     public static ExeDetails Inspect(string path)
     {
         var info = FileVersionInfo.GetVersionInfo(path);
-        string sha256;
-        using (var stream = File.OpenRead(path)) sha256 = Convert.ToHexStringLower(SHA256.HashData(stream));
         var folder = Path.GetDirectoryName(path) ?? "";
         var (uninstallName, uninstallPublisher) = UninstallEntry(path);
         return new(Path.GetFileName(path), info.ProductName?.Trim() ?? "", info.CompanyName?.Trim() ?? "", info.FileDescription?.Trim() ?? "",
             info.OriginalFilename?.Trim() ?? "", StorePackageTitle(folder) is { Length: > 0 } title ? title : Path.GetFileName(folder),
-            Path.GetFileName(Path.GetDirectoryName(folder)) ?? "", sha256, LauncherInstalls.SteamAppId(path), LauncherInstalls.GogId(path),
+            Path.GetFileName(Path.GetDirectoryName(folder)) ?? "", ReleaseProtocol.HashFile(path), LauncherInstalls.SteamAppId(path), LauncherInstalls.GogId(path),
             uninstallName, uninstallPublisher);
     }
 

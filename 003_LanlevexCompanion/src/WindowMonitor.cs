@@ -69,8 +69,8 @@ public sealed class WindowMonitor
         {
             if (found.Count >= max) break;
             if (found.Any(game => game.ProcessId == processId) || Observation(window, false) is not { } observation) continue;
-            if (known.Contains(observation.Path) || found.Any(game => game.Path.Equals(observation.Path, StringComparison.OrdinalIgnoreCase))
-                || DetectionPolicy.IsExcluded(Path.GetFileNameWithoutExtension(observation.Path))) continue;
+            if (known.Contains(observation.Path) || found.Any(game => game.Path.Equals(observation.Path, StringComparison.OrdinalIgnoreCase))) continue;
+            // Signals is null for an excluded program.
             if (ExeInspector.Signals(observation.Path, observation.Fullscreen) is { } signals && DetectionPolicy.CanResolveInBackground(signals))
                 found.Add(observation);
         }
