@@ -138,9 +138,11 @@ public static class Motion
     {
         // A frozen transform cannot be animated, so it is wrapped or replaced rather than reused.
         if (element.RenderTransform is TranslateTransform existing && !existing.IsFrozen) return existing;
-        // An element that already carries a group gets the lift added to that group.
+        // An element that already carries a group gets the lift added to that group; a frozen
+        // group, such as one from a style, is replaced by an unfrozen copy first.
         if (element.RenderTransform is TransformGroup group)
         {
+            if (group.IsFrozen) element.RenderTransform = group = group.Clone();
             foreach (Transform candidate in group.Children)
                 if (candidate is TranslateTransform t && !t.IsFrozen) return t;
             var appended = new TranslateTransform();
@@ -196,9 +198,9 @@ public static class Motion
     {
         if (!Enabled) return;
         element.RenderTransformOrigin = new Point(0.5, 0.5);
-        // Any transform other than a ScaleTransform is replaced, which discards an existing
-        // translation or group.
-        var scale = element.RenderTransform as ScaleTransform ?? new ScaleTransform();
+        // Any transform other than an unfrozen ScaleTransform is replaced, which discards an
+        // existing translation or group.
+        var scale = element.RenderTransform is ScaleTransform { IsFrozen: false } existing ? existing : new ScaleTransform();
         element.RenderTransform = scale;
         var begin = TimeSpan.FromMilliseconds(delayMs);
         // Starting at 0.55 with a BackEase amplitude of 0.45 overshoots slightly past 1 before

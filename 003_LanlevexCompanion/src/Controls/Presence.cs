@@ -114,13 +114,20 @@ public static class Presence
 
     static void OnGlideChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not ScrollViewer viewer || e.NewValue is not true) return;
+        if (d is not ScrollViewer viewer) return;
+        // Removed first, so turning Glide off stops it and turning it on again adds no duplicates.
+        viewer.PreviewMouseWheel -= OnWheel;
+        viewer.ScrollChanged -= OnScrolled;
+        if (e.NewValue is not true) return;
         viewer.PreviewMouseWheel += OnWheel;
-        viewer.ScrollChanged += (_, _) =>
-        {
-            /* With no glide running, a scroll from anywhere else drops the pending target. */
-            if (!viewer.HasAnimatedProperties) viewer.SetValue(TargetProperty, double.NaN);
-        };
+        viewer.ScrollChanged += OnScrolled;
+    }
+
+    static void OnScrolled(object sender, ScrollChangedEventArgs e)
+    {
+        var viewer = (ScrollViewer)sender;
+        /* With no glide running, a scroll from anywhere else drops the pending target. */
+        if (!viewer.HasAnimatedProperties) viewer.SetValue(TargetProperty, double.NaN);
     }
 
     static void OnWheel(object sender, MouseWheelEventArgs e)

@@ -211,7 +211,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     /// </summary>
     public bool CanCheckForUpdates => CanUpdate && !updateActionRunning && !channelChangeRunning;
     public bool CanRestartForUpdate => UpdateReady && !updateActionRunning && !channelChangeRunning;
-    public bool CanChangeUpdateChannel => CanUpdate && !channelChangeRunning;
+    public bool CanChangeUpdateChannel => CanUpdate && !updateActionRunning && !channelChangeRunning;
     public bool IsStableUpdateChannel => updates?.Channel == "stable";
     public bool IsBetaUpdateChannel => updates?.Channel == "beta";
     public ICommand ChangeUpdateChannelCommand => changeUpdateChannelCommand ??= new RelayCommand(value => _ = ChangeUpdateChannelAsync(value as string));

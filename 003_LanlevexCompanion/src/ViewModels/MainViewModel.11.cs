@@ -169,7 +169,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             failures = 0;
             lastSyncAt = Now();
             if (state.Pending.Count > 0 || (!waiting && state.Unresolved.Any(u => !u.Uploaded
-                && u.Session.StartedAt > now - KeepMs && u.Exe.Length <= 80))
+                && u.Session.StartedAt > now - KeepMs && u.Exe.Length is > 0 and <= 80))
                 || state.Acknowledge.Count > 0 || state.AckRenames.Count > 0 || state.Corrections.Count > 0)
                 nextSync = Now() + 5000;
             Save();

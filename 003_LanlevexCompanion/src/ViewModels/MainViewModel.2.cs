@@ -51,6 +51,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     public ObservableCollection<AttentionItem> Attention { get; } = [];
     string toastTitle = "", toastSubtitle = "", toastPath = "";
     Cover toastCover = new("Game");
+    List<CatalogGame> sheetLocalChoices = [];
     string sheetPath = "", sheetTitle = "", sheetExe = "", sheetHint = "", sheetMessage = "", searchText = "";
     public ObservableCollection<ChoiceItem> Choices { get; } = [];
     public ObservableCollection<AppChoice> AppChoices { get; } = [];

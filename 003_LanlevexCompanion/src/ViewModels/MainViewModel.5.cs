@@ -47,6 +47,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         {
             localChoices = [.. localChoices.Where(c => c.Id != rule.GameId)];
         }
+        sheetLocalChoices = localChoices;
         ShowChoices(localChoices, suggestions: true);
         SheetPickingApp = false;
         SheetOpen = true;
@@ -143,12 +144,12 @@ public sealed partial class MainViewModel : Observable, IDisposable
     async Task SearchAsync()
     {
         var query = SearchText.Trim();
-        // Queries of fewer than two characters return to the local candidates instead of
-        // searching, matching the threshold that stops suggestions from overwriting typing.
+        // Queries of fewer than two characters return to the local choices the picker opened with
+        // instead of searching, matching the threshold that stops suggestions from overwriting
+        // typing.
         if (query.Length < 2)
         {
-            var unresolved = state.Apps.FirstOrDefault(a => a.Path.Equals(sheetPath, StringComparison.OrdinalIgnoreCase));
-            ShowChoices(unresolved?.Candidates ?? [], suggestions: true);
+            ShowChoices(sheetLocalChoices, suggestions: true);
             return;
         }
         if (!Connected || preview)

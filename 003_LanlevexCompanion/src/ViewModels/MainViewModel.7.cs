@@ -123,9 +123,9 @@ public sealed partial class MainViewModel : Observable, IDisposable
         // ChosenFor holds the process start time the choice was made for; a matching start means
         // this run is already answered.
         if (rule.PerSession && rule.ChosenFor == start) return;
-        // ChosenFor 0 means a choice not tied to any run, so the new run takes it over instead of
-        // prompting.
-        if (rule.ChosenFor == 0)
+        // ChosenFor 0 with a game means a choice not tied to any run, so the new run takes it over
+        // instead of prompting; an empty game is an unanswered prompt, not a choice.
+        if (rule.ChosenFor == 0 && rule.GameId.Length > 0)
         {
             // Attach this run to the user's existing choice.
             SetHostRule(observed.Path, new(rule.GameId, rule.GameName, null, rule.CoverUrl, true), start);

@@ -35,7 +35,7 @@ public sealed class CheckpointEditor : Observable
 		StatusCommand = new RelayCommand(value => Status = value as string == Status ? "" : value as string ?? "");
 		// The decided check makes a repeated click save only once.
 		SaveCommand = new RelayCommand(_ => { if (!CanSave || decided) return; decided = true; save(Result()); Closed?.Invoke(); });
-		DiscardCommand = new RelayCommand(_ => { decided = true; discard(draft); Closed?.Invoke(); });
+		DiscardCommand = new RelayCommand(_ => { if (decided) return; decided = true; discard(draft); Closed?.Invoke(); });
 	}
 
 	public event Action? Closed;
