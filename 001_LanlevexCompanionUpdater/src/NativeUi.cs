@@ -113,7 +113,7 @@ internal static class NativeUi
         var config = new DialogConfig
         {
             Size = (uint)Marshal.SizeOf<DialogConfig>(),
-            Flags = 0x02000000 | 0x00000800 | 0x00000200,
+            Flags = 0x02000000 | 0x00000800 | 0x00000400,
             CommonButtons = 0x0008,
             Title = "Install Lanlevex Companion",
             MainInstruction = heading,
